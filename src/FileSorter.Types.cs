@@ -1,10 +1,31 @@
 /*
  * Declares the option and result records for gathering files into one destination or removing them
- * by extension or name, plus enums for gather modes and planned action kinds.
+ * by extension or name, the options of a Smart Sort run, plus enums for gather modes and planned
+ * action kinds.
  */
 using System.Collections.Generic;
 
 namespace FileSorter;
+
+/// <summary>
+/// Options of one Smart Sort run. Similarity is the least score, from 0 to 1, for two names to
+/// share a folder; clusters with fewer than MinGroupSize files stay where they are. RemoveExtensions
+/// are written with the leading dot. OnlyFiles, when it holds paths, replaces the scan of the
+/// folder; DestinationName replaces the "Sorted" folder, and OneFolder puts every file straight
+/// into it instead of into batches.
+/// </summary>
+public sealed record SortOptions(
+    double Similarity,
+    int MinGroupSize,
+    bool TrashDuplicates,
+    bool TrashEmptyFolders,
+    IReadOnlyCollection<string>? RemoveExtensions,
+    bool NumbersMatter = true,
+    bool ProtectProgramFolders = true,
+    IReadOnlyList<string>? OnlyFiles = null,
+    string? DestinationName = null,
+    bool OneFolder = false
+);
 
 public enum GatherMode
 {
@@ -23,6 +44,9 @@ public sealed record GatherOptions(
     bool IgnoreCopyMarks = true
 );
 
+/// <summary>
+/// Destination is the folder every planned move in this result goes into.
+/// </summary>
 public sealed record GatherResult(
     List<PlanItem> Items,
     string Summary,
@@ -36,7 +60,8 @@ public sealed record RemoveOptions(
 );
 
 /// <summary>
-/// TotalBytes is a long, so totals above about 2 GB still fit.
+/// TotalBytes is a long, so totals above about 2 GB still fit. It sums the sizes of the planned
+/// files; a file whose size can't be read counts as zero.
 /// </summary>
 public sealed record RemoveResult(
     List<PlanItem> Items,

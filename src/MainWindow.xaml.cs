@@ -949,11 +949,11 @@ public partial class MainWindow : Window
             DupBox.IsChecked == true,
             EmptyBox.IsChecked == true,
             extensions,
-            PlanNumbers:     NumbersBox.IsChecked  == true,
-            ProtectFlagged:  ProtectBox.IsChecked  == true,
-            OnlyFiles:       only,
-            NewFolderName:   group,
-            OneFolder:       single);
+            NumbersMatter:         NumbersBox.IsChecked  == true,
+            ProtectProgramFolders: ProtectBox.IsChecked  == true,
+            OnlyFiles:             only,
+            DestinationName:       group,
+            OneFolder:             single);
 
         // The old preview goes before the run, so an error or a stop leaves an empty list rather
         // than a stale one beside new settings.
@@ -1169,9 +1169,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Name starts the same selects NameStartsWith; otherwise the contains search is used.
+        // Name starts the same selects SameNames; otherwise the contains search is used.
         var mode = GatherModeSame.IsChecked == true
-            ? GatherMode.NameStartsWith
+            ? GatherMode.SameNames
             : GatherMode.NameContains;
 
         var opt = new GatherOptions(
@@ -1179,7 +1179,7 @@ public partial class MainWindow : Window
             GatherTermBox.Text,
             GatherDestBox.Text,
             true,
-            GatherCopyMarksBox.IsChecked == true);
+            GatherCopyMarksBox.IsChecked != true);
 
         ClearGather();
 
@@ -1358,7 +1358,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var opt = new RemoveOptions(ext, RmNameBox.Text, UseExtensions: true);
+        var opt = new RemoveOptions(ext, RmNameBox.Text);
 
         ClearRemove();
 

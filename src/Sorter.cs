@@ -28,17 +28,7 @@ public sealed record PlanItem(ActionKind Kind, string Source, string Destination
 /// </summary>
 public sealed record LogEntry(string From, string To);
 
-public sealed record AnalysisResult(List<PlanItem> Plan, string Summary);
-
-/// <summary>
-/// Destination is the folder every planned move in this result goes into.
-/// </summary>
-public sealed record GatherResult(List<PlanItem> Plan, string Summary, string Destination);
-
-/// <summary>
-/// TotalBytes sums the sizes of the planned files; a file whose size can't be read counts as zero.
-/// </summary>
-public sealed record RemoveResult(List<PlanItem> Plan, long TotalBytes, string Summary);
+public sealed record AnalysisResult(List<PlanItem> Items, string Summary);
 
 public sealed class Sorter
 {
@@ -951,7 +941,7 @@ public sealed class Sorter
         root = NormalizeRoot(root);
         var trashDir = Path.Combine(root, TrashName);
         var term = (opt.Term ?? "").Trim();
-        if (opt.Mode == GatherMode.ContainsText && term.Length == 0)
+        if (opt.Mode == GatherMode.NameContains && term.Length == 0)
             throw new InvalidOperationException("Type part of a file name to search for.");
 
         // The default destination is root\Gathered\Same Names, or root\Gathered\ plus the search
@@ -998,7 +988,7 @@ public sealed class Sorter
 
         progress?.Report("Matching names...");
         IEnumerable<FileInfo> picked;
-        if (opt.Mode == GatherMode.ContainsText)
+        if (opt.Mode == GatherMode.NameContains)
         {
             // Matches anywhere in the full name, extension included, ignoring case, so "beach"
             // matches "Beach2.JPG".
