@@ -157,7 +157,9 @@ public sealed class Sorter
         }
         else
         {
+            // Version marks such as "v2" go before TrailingDigits would leave them as a bare "v".
             parts = parts
+                .Where(t => !NoiseToken.IsMatch(t))
                 .Select(t => TrailingDigits.Replace(t, "$1"))
                 .Where(t => !NoiseToken.IsMatch(t))
                 .ToArray();

@@ -79,6 +79,7 @@ public class SorterTests
         Assert.Equal("beach", Sorter.Normalize("Copy of beach_2024-07-01.jpg"));
         Assert.Equal("room 101", Sorter.Normalize("room 101.jpg"));
         Assert.Equal("beach", Sorter.Normalize("beach2 final.jpg", numbersMatter: false));
+        Assert.Equal("beach", Sorter.Normalize("beach v2.jpg", numbersMatter: false));
     }
 
     [Fact]
