@@ -88,8 +88,14 @@ public partial class AboutWindow : Window
     {
         // A new Random on each run, so star positions and tile paths differ on every replay.
         var rnd = new Random();
-        // Clearing the canvas drops every element from the previous run along with its animations;
-        // the XAML elements outside the canvas survive and are reset by hand below.
+        // Clearing the canvas drops every element from the previous run, but not their animations:
+        // the forever twinkles (on opacity) and nebula drifts (on the translate) are released
+        // first. The XAML elements outside the canvas survive and are reset by hand below.
+        foreach (UIElement child in Stage.Children)
+        {
+            child.BeginAnimation(UIElement.OpacityProperty, null);
+            (child.RenderTransform as TranslateTransform)?.BeginAnimation(TranslateTransform.XProperty, null);
+        }
         Stage.Children.Clear();
         Reset(TitleBlock);
         Reset(Footer);
@@ -377,7 +383,7 @@ public partial class AboutWindow : Window
         var move = new TranslateTransform();
         e.RenderTransform = move;
         // The drift swings the x offset between 0 and drift over 9 s and back, an 18 s loop that
-        // never stops; the fade-in starts at 0.1 s.
+        // runs until the next Play releases it; the fade-in starts at 0.1 s.
         Animate(move, TranslateTransform.XProperty, 0, drift, 0, 9, new SineEase { EasingMode = EasingMode.EaseInOut }, autoReverse: true, forever: true);
     }
 }
