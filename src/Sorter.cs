@@ -895,7 +895,7 @@ public sealed class Sorter
 
         Sample(0);
         if (length > window) Sample(Math.Max(0, length / 2 - window / 2));
-        if (length > 2 * (long)window) Sample(length - window);
+        if (length > 2 * window) Sample(length - window);
         return Convert.ToHexString(h.GetHashAndReset());
     }
 
@@ -958,20 +958,20 @@ public sealed class Sorter
         void GatherWalk(string dir, bool isRoot)
         {
             ct.ThrowIfCancellationRequested();
-            string[] exts, subs;
-            try { exts = Directory.GetFiles(dir); subs = Directory.GetDirectories(dir); }
+            string[] found, subs;
+            try { found = Directory.GetFiles(dir); subs = Directory.GetDirectories(dir); }
             catch { return; }
 
-            if (opt.ProtectProgramFolders && !isRoot && LooksLikeProgramFolder(exts, subs)) return;
+            if (opt.ProtectProgramFolders && !isRoot && LooksLikeProgramFolder(found, subs)) return;
 
-            foreach (var e in exts)
+            foreach (var file in found)
             {
-                if (JunkNames.Contains(Path.GetFileName(e))) continue;
-                if (opt.ProtectProgramFolders && ProgramExts.Contains(Path.GetExtension(e))) continue;
+                if (JunkNames.Contains(Path.GetFileName(file))) continue;
+                if (opt.ProtectProgramFolders && ProgramExts.Contains(Path.GetExtension(file))) continue;
                 FileAttributes attr;
-                try { attr = File.GetAttributes(e); } catch { continue; }
+                try { attr = File.GetAttributes(file); } catch { continue; }
                 if ((attr & (FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint)) != 0) continue;
-                files.Add(new FileInfo(e));
+                files.Add(new FileInfo(file));
                 if (files.Count % 500 == 0) progress?.Report($"Scanning... {files.Count:N0} files");
             }
 
