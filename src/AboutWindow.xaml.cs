@@ -308,11 +308,11 @@ public partial class AboutWindow : Window
         Stage.Children.Add(comet);
 
         Animate(comet, UIElement.OpacityProperty, 0, 1, begin, 0.2);
-        var linear = new QuadraticEase { EasingMode = EasingMode.EaseIn };
+        var easeIn = new QuadraticEase { EasingMode = EasingMode.EaseIn };
         // Over 1.5 s it moves from 220 units left of the stage to 40 past the right edge and 170
         // down, so from its top of 40 it ends near y 210, speeding up as it goes.
-        Animate(across, TranslateTransform.XProperty, -220, W + 40, begin, 1.5, linear);
-        Animate(across, TranslateTransform.YProperty, 0, 170, begin, 1.5, linear);
+        Animate(across, TranslateTransform.XProperty, -220, W + 40, begin, 1.5, easeIn);
+        Animate(across, TranslateTransform.YProperty, 0, 170, begin, 1.5, easeIn);
     }
 
     // A tag-coloured folder growing out of the bottom edge.

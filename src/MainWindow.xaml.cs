@@ -414,7 +414,7 @@ public partial class MainWindow : Window
             bool many    = picked.Count > 1;
             bool folder  = first.Kind == ActionKind.TrashFolder;
 
-            var menu = (ContextMenu)grid.ContextMenu;
+            var menu = grid.ContextMenu;
             menu.Items.Clear();
 
             // Builds one menu item with an icon glyph, hooks its click and appends it, so the
@@ -930,7 +930,7 @@ public partial class MainWindow : Window
             }
 
             // _Trash is reserved for Undo.
-            if (group.Equals("_Trash", StringComparison.OrdinalIgnoreCase))
+            if (group.Equals(Sorter.TrashName, StringComparison.OrdinalIgnoreCase))
             {
                 System.Windows.MessageBox.Show(
                     "_Trash is where Fit Sort keeps things for Undo. Please choose another name.",
